@@ -256,7 +256,7 @@ namespace ZoomyEyes
             {
                 // If zooming, do not interrupt current zoom level
                 // Instead, calculate appropriate multiplier and apply based on new default
-                float zoomMultiplier = CalculateFOVFromZoomState(currentZoomState);
+                float zoomMultiplier = CalculateFOVFromZoomState(currentZoomState, newDefaultFov);
                 
                 if (isInFOVTransition)
                 {
@@ -896,9 +896,11 @@ namespace ZoomyEyes
             }
         }
         
-        private float CalculateFOVFromZoomState(ZoomyEyesPlugin.ZoomState state)
+        private float CalculateFOVFromZoomState(ZoomyEyesPlugin.ZoomState state, float baseFOV = 0f)
         {
-            float baseFOV = GetActualDefaultFOV();
+            // Without a new default FOV given, the game's own
+            if (baseFOV <= 0f)
+                baseFOV = GetActualDefaultFOV();
             
             switch (state)
             {

@@ -147,6 +147,32 @@ public class ZoomyEyesTests : IClassFixture<GameFixture>
         }
     }
 
+    [Fact]
+    public void AnExternalFovChange_IsKeptWhileNotZooming_AndRetargetsTheZoom()
+    {
+        EyeZoomController controller = game.Host.LocalAvatar.GetComponent<EyeZoomController>();
+        try
+        {
+            game.Run("90");
+            controller.OnExternalFovChange(90f);
+            game.Run("30");
+            Assert.Equal(90f, GameFixture.Fov);
+
+            // During the zoom's transition, then after it
+            game.Run($"5 {GameFixture.Key}");
+            controller.OnExternalFovChange(100f);
+            game.Run($"30 {GameFixture.Key}");
+            Assert.Equal(80f, GameFixture.Fov, 3);
+            controller.OnExternalFovChange(75f);
+            game.Run($"30 {GameFixture.Key}");
+            Assert.Equal(60f, GameFixture.Fov, 3);
+        }
+        finally
+        {
+            game.Run("90");
+            controller.OnExternalFovChange(70f);
+        }
+    }
     // The other players see the pupils change
     [Fact]
     public void TheOtherPlayersCopy_FollowsPressStepAndRelease_WithTheSendersInversion()

@@ -92,7 +92,7 @@ public class Host
             $"t={Time.time:F2} fov={Camera.main.fieldOfView:F1} pupil={Pupils(LocalAvatar):F2} remote={Pupils(RemoteAvatar):F2} menu={MenuEyes.pupilSizeMultiplier:F2}");
     }
 
-    private static float Pupils(PlayerAvatar avatar)
+    public static float Pupils(PlayerAvatar avatar)
     {
         return avatar.playerAvatarVisuals.playerEyes.pupilSizeMultiplier;
     }

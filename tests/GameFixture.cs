@@ -32,6 +32,6 @@ public class GameFixture
 
     public static string Key => ZoomyEyesPlugin.ZoomKey.Value.ToString();
     public static float Fov => Camera.main.fieldOfView;
-    public float Pupils => Host.LocalAvatar.playerAvatarVisuals.playerEyes.pupilSizeMultiplier;
-    public float RemotePupils => Host.RemoteAvatar.playerAvatarVisuals.playerEyes.pupilSizeMultiplier;
+    public float Pupils => Host.Pupils(Host.LocalAvatar);
+    public float RemotePupils => Host.Pupils(Host.RemoteAvatar);
 }

@@ -43,6 +43,7 @@ public class ZoomyEyesTests : IClassFixture<GameFixture>
         Assert.Null(eyeless.GetComponent<EyeZoomController>());
         UnityEngine.Object.Destroy(eyeless.gameObject);
     }
+
     // The zoom key, the wheel and the sounds of the local player
     [Fact]
     public void HoldingTheKey_EasesFovAndPupils_AndReleasingEasesThemBack()
@@ -173,6 +174,7 @@ public class ZoomyEyesTests : IClassFixture<GameFixture>
             controller.OnExternalFovChange(70f);
         }
     }
+
     // The other players see the pupils change
     [Fact]
     public void TheOtherPlayersCopy_FollowsPressStepAndRelease_WithTheSendersInversion()
@@ -215,6 +217,7 @@ public class ZoomyEyesTests : IClassFixture<GameFixture>
             game.Run("90");
         }
     }
+
     // The menu avatar follows the zoom
     [Fact]
     public void TheMenuAvatarsPupils_EaseToTheZoomWithinItsTransition()

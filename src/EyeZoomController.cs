@@ -170,7 +170,7 @@ namespace ZoomyEyes
                 }
 
                 // Handle network synchronization if needed
-                if (zoomStateChanged && Time.time - lastScrollNetworkUpdate >= 0.1f)
+                if (zoomStateChanged && Time.time - lastScrollNetworkUpdate >= ZoomyEyesPlugin.SCROLL_NETWORK_THROTTLE)
                 {
                     if (photonView != null && photonView.IsMine && isZooming)
                     {

@@ -116,7 +116,7 @@ namespace ZoomyEyes
                 0.2f,
                 new ConfigDescription(
                     "Pupil size when zoomed in (scroll up)",
-                    new AcceptableValueRange<float>(SCROLL_NETWORK_THROTTLE, 0.5f)
+                    new AcceptableValueRange<float>(0.1f, 0.5f)
                 ));
 
             ZoomedOutPupilSize = Config.Bind("Zoom Levels",

@@ -20,7 +20,7 @@ namespace ZoomyEyes
         private FieldInfo pupilSizeField;
         private PhotonView photonView;
         private bool maintainPupilSize = false;
-        private float originalPupilSize = 1.0f;
+        private float originalPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
         private float currentPupilSize;
         private float targetPupilSize;
         private bool isZooming = false;
@@ -66,8 +66,8 @@ namespace ZoomyEyes
         private const float FOV_CHECK_INTERVAL = 0.5f; // Check FOV every half second
         
         // Menu avatar pupil transition state
-        private static float menuTargetPupilSize = 1f;
-        private static float menuCurrentPupilSize = 1f;
+        private static float menuTargetPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
+        private static float menuCurrentPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
         private static bool isMenuTransitioning = false;
         private static Coroutine menuTransitionCoroutine = null;
         
@@ -89,7 +89,7 @@ namespace ZoomyEyes
                     }
                     else
                     {
-                        originalPupilSize = 1.0f; // Fallback to default
+                        originalPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE; // Fallback to default
                     }
                     
                     // Initialize current and target pupil sizes
@@ -182,7 +182,7 @@ namespace ZoomyEyes
                 // Always move pupil size toward target
                 if (Mathf.Abs(currentPupilSize - targetPupilSize) > 0.01f)
                 {
-                    currentPupilSize = Mathf.Lerp(currentPupilSize, targetPupilSize, Time.deltaTime * 5.0f);
+                    currentPupilSize = Mathf.Lerp(currentPupilSize, targetPupilSize, Time.deltaTime * ZoomyEyesPlugin.TRANSITION_SPEED);
                     ApplyPupilSize(currentPupilSize);
                 }
                 else if (maintainPupilSize)
@@ -348,7 +348,7 @@ namespace ZoomyEyes
             float startSize = menuCurrentPupilSize;
             float targetSize = menuTargetPupilSize;
             float startTime = Time.time;
-            float duration = 0.3f; // Same as FOV transition duration
+            float duration = ZoomyEyesPlugin.EASING_DURATION; // Same as FOV transition duration
             
             while (Time.time - startTime < duration)
             {
@@ -410,7 +410,7 @@ namespace ZoomyEyes
                 // If Z key is not pressed, use default pupil size
                 if (!wasZKeyPressed)
                 {
-                    return 1.0f;
+                    return ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
                 }
                 
                 // Find local player
@@ -455,12 +455,12 @@ namespace ZoomyEyes
                 }
                 
                 // Fallback to default size
-                return 1.0f;
+                return ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
             }
             catch (Exception ex)
             {
                 ZoomyEyesPlugin.Log.LogError($"Error getting menu pupil size: {ex.Message}");
-                return 1.0f;
+                return ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
             }
         }
         
@@ -587,7 +587,7 @@ namespace ZoomyEyes
             fovStartValue = currentFOV;
             fovEndValue = targetFOV;
             fovTransitionStartTime = Time.time;
-            fovTransitionDuration = 0.3f; // Duration in seconds
+            fovTransitionDuration = ZoomyEyesPlugin.EASING_DURATION; // Duration in seconds
             isInFOVTransition = true;
             lastFOVChangeTime = Time.time;
             
@@ -710,7 +710,7 @@ namespace ZoomyEyes
                     }
                     else
                     {
-                        originalPupilSize = 1.0f;
+                        originalPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
                     }
                     
                     trueCurrentFOV = GetActualDefaultFOV();
@@ -976,7 +976,7 @@ namespace ZoomyEyes
                     }
                     else
                     {
-                        originalPupilSize = 1.0f;
+                        originalPupilSize = ZoomyEyesPlugin.NORMAL_PUPIL_SIZE;
                     }
                     
                     trueCurrentFOV = currentFOV;
@@ -1078,7 +1078,7 @@ namespace ZoomyEyes
                         fovStartValue = fromFOV;
                         fovEndValue = intendedFOV;
                         fovTransitionStartTime = Time.time;
-                        fovTransitionDuration = 0.3f;
+                        fovTransitionDuration = ZoomyEyesPlugin.EASING_DURATION;
                         isInFOVTransition = true;
                         lastFOVChangeTime = Time.time;
                         

@@ -209,7 +209,7 @@ namespace ZoomyEyes
             };
         }
         
-        private readonly Harmony harmony = new Harmony("ZoomyEyes");
+        private readonly Harmony harmony = new Harmony(PLUGIN_GUID);
 
         private void LoadAudioFiles()
         {

@@ -256,19 +256,19 @@ namespace ZoomyEyes
             {
                 // If zooming, do not interrupt current zoom level
                 // Instead, calculate appropriate multiplier and apply based on new default
-                float zoomMultiplier = CalculateFOVFromZoomState(currentZoomState, newDefaultFov);
+                float zoomFOV = CalculateFOVFromZoomState(currentZoomState, newDefaultFov);
                 
                 if (isInFOVTransition)
                 {
                     // During transition, just update the target value
-                    fovEndValue = zoomMultiplier;
-                    ZoomyEyesPlugin.DebugLog($"Updated FOV transition target to: {zoomMultiplier}");
+                    fovEndValue = zoomFOV;
+                    ZoomyEyesPlugin.DebugLog($"Updated FOV transition target to: {zoomFOV}");
                 }
                 else
                 {
                     // If not in transition but still zooming, restart transition with new values
-                    StartFOVTransition(zoomMultiplier);
-                    ZoomyEyesPlugin.DebugLog($"Starting new FOV transition due to external FOV change: {zoomMultiplier}");
+                    StartFOVTransition(zoomFOV);
+                    ZoomyEyesPlugin.DebugLog($"Starting new FOV transition due to external FOV change: {zoomFOV}");
                 }
             }
         }

@@ -873,9 +873,9 @@ namespace ZoomyEyes
                 switch (state)
                 {
                     case ZoomyEyesPlugin.ZoomState.ZoomedIn:
-                        return zoomedOutSize; // Inverted - smaller when zoomed in
+                        return zoomedOutSize; // Inverted - larger when zoomed in
                     case ZoomyEyesPlugin.ZoomState.ZoomedOut:
-                        return zoomedInSize; // Inverted - larger when zoomed out
+                        return zoomedInSize; // Inverted - smaller when zoomed out
                     case ZoomyEyesPlugin.ZoomState.Default:
                     default:
                         return defaultSize; // Normal - default size
@@ -886,9 +886,9 @@ namespace ZoomyEyes
                 switch (state)
                 {
                     case ZoomyEyesPlugin.ZoomState.ZoomedIn:
-                        return zoomedInSize; // Normal - larger when zoomed in
+                        return zoomedInSize; // Normal - smaller when zoomed in
                     case ZoomyEyesPlugin.ZoomState.ZoomedOut:
-                        return zoomedOutSize; // Normal - smaller when zoomed out
+                        return zoomedOutSize; // Normal - larger when zoomed out
                     case ZoomyEyesPlugin.ZoomState.Default:
                     default:
                         return defaultSize; // Normal - default size

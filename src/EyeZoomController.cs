@@ -1,15 +1,9 @@
 using HarmonyLib;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
 using UnityEngine;
 using System;
 using System.Reflection;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using Photon.Pun;
-using BepInEx.Bootstrap;
 
 namespace ZoomyEyes
 {

@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using System.Collections.Generic;
 using UnityEngine;
 

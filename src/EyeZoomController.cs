@@ -892,7 +892,7 @@ namespace ZoomyEyes
         
         private float CalculateFOVFromZoomState(ZoomyEyesPlugin.ZoomState state, float baseFOV = 0f)
         {
-            // Without a new default FOV given, the game's own
+            // Without a new default FOV given, start from the game's own
             if (baseFOV <= 0f)
                 baseFOV = GetActualDefaultFOV();
             
